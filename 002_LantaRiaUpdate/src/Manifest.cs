@@ -40,3 +40,23 @@ public sealed record LaunchPointer(
 /// PID plus process start time.
 /// </summary>
 public sealed record ProcessIdentity(int Pid, long StartTimeUtcTicks);
+
+/// <summary>
+/// The highest manifest sequence this installation has seen, and when and where it last looked.
+/// </summary>
+public sealed record UpdateState(long HighestSequence, DateTimeOffset LastCheckedAt, string Channel);
+
+/// <summary>
+/// What a version's --update-preflight writes to its result file.
+/// </summary>
+public sealed record PreflightResult(bool Healthy, int SpoolFormat);
+
+/// <summary>
+/// The request UpdateService.PrepareInstall leaves for the launcher's --apply.
+/// </summary>
+public sealed record InstallRequest(
+    int Format,
+    string PackagePath,
+    string EnvelopePath,
+    ProcessIdentity[] WaitForProcesses,
+    bool RelaunchAfterInstall);

@@ -249,7 +249,7 @@ internal static class Program
             File.Delete(request);
             try
             {
-                if (install.RestartApplication)
+                if (install.RelaunchAfterInstall)
                     StartApp(target);
             }
             catch
