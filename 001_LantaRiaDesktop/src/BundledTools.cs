@@ -43,7 +43,7 @@ public sealed class CurlTransport(string? tools = null) : HttpMessageHandler
         if (request.Content != null) arguments.AddRange(["--data-binary", "@-"]);
         byte[] output;
         try { output = await BundledTool.Run(System.IO.Path.Combine(tools, "curl.exe"), arguments, request.Content is null ? null : stdin => request.Content.CopyToAsync(stdin, ct), ct); }
-        catch (IOException error) when (!ct.IsCancellationRequested) { throw new HttpRequestException("Нет связи с сайтом LANTARIA", error); }
+        catch (IOException error) { ct.ThrowIfCancellationRequested(); throw new HttpRequestException("Нет связи с сайтом LANTARIA", error); }
         // --include puts each header block before the body; informational answers come first.
         for (var position = 0; ;)
         {

@@ -5,11 +5,11 @@ using NAudio.Wave;
 
 namespace LantaRia.Tests;
 
-/// <summary>LANTARIA.Engine from its start, with the WAV-folder microphones.</summary>
-public class EngineTests : TempFolder
+/// <summary>Starts LANTARIA.Engine as a process, with the WAV-folder microphones.</summary>
+public abstract class EngineFolder : TempFolder
 {
     protected readonly string Devices;
-    public EngineTests()
+    protected EngineFolder()
     {
         Devices = Directory.CreateDirectory(Path.Combine(Folder, "devices")).FullName;
         File.Copy(Data("speech.wav"), Path.Combine(Devices, "speech.wav"));
@@ -33,6 +33,10 @@ public class EngineTests : TempFolder
         }
     }
 
+}
+
+public class EngineTests : EngineFolder
+{
     [Fact]
     public async Task PreflightWritesAHealthyResult()
     {
