@@ -85,7 +85,7 @@ public class EngineTests : EngineFolder
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(store.Root, "raw-shifts", shiftId), "*.raw"));
             await Assert.ThrowsAsync<InvalidOperationException>(() => new EngineClient(new PrivateStore(Path.Combine(Folder, "other"))).Send<EngineStatus>("status"));
         }
-        finally { engine.Kill(true); }
+        finally { engine.Kill(true); engine.WaitForExit(); }
     }
 
     [Fact]

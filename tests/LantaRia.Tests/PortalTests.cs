@@ -113,6 +113,6 @@ public class PortalTests : EngineFolder, IAsyncLifetime
             var conversation = status.Recordings.Single(record => record.ShiftId == shiftId).ConversationId!;
             Assert.Contains("Отчёт по разговору " + conversation, Encoding.UTF8.GetString(await api.Export(conversation, "txt", default)));
         }
-        finally { engine.Kill(true); }
+        finally { engine.Kill(true); engine.WaitForExit(); }
     }
 }
