@@ -37,10 +37,14 @@ internal sealed class EngineService
         foreach (var file in Directory.GetFiles(store.Root, "shift-*.bin"))
             if (service.shift is null && store.Read<ShiftInfo>(Path.GetFileNameWithoutExtension(file)) is { State: "active" } active) service.Open(active);
         using var watch = new Timer(_ => service.Watch(), null, 1000, 1000);
-        while (true)
+        static NamedPipeServerStream Listen() => new(PrivateStore.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
+        for (var next = Listen(); ;)
         {
-            using var pipe = new NamedPipeServerStream(PrivateStore.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
+            using var pipe = next;
             pipe.WaitForConnection();
+            // The next instance listens before this one closes, so a client that connects meanwhile
+            // is not dropped with it.
+            next = Listen();
             try
             {
                 using var reader = new StreamReader(pipe, Encoding.UTF8, false, -1, true);
