@@ -30,7 +30,9 @@ public sealed class MMDeviceEnumerator : IDisposable
     public void Dispose() { }
 }
 
+#pragma warning disable CS9113 // useEventSync means nothing for a file
 public sealed class WasapiCapture(MMDevice device, bool useEventSync, int bufferMilliseconds) : IDisposable
+#pragma warning restore CS9113
 {
     private readonly CancellationTokenSource stop = new();
     private Task playing = Task.CompletedTask;
