@@ -65,24 +65,25 @@ public class EngineTests : EngineFolder
     }
 
     [Fact]
-    public async Task ServiceRecordsAShiftAndRefusesAnotherSecret()
+    public async Task ServiceResumesAnOpenShiftAndRefusesAnotherSecretOrCommand()
     {
         var store = new PrivateStore();
-        store.Write("account", new Account(store.InstallationId, "access", "refresh", DateTimeOffset.UtcNow.AddHours(1), new DesktopUser("u1", "Оператор", "employee", "org-1", "emp-1")));
+        var open = new ShiftInfo(Guid.NewGuid().ToString("N"), DateTimeOffset.UtcNow.AddMinutes(-1), "active", "emp-1", "org-1");
+        store.Write("shift-" + open.Id, open);
         using var engine = Engine();
         try
         {
             var client = new EngineClient(store);
-            var status = await Eventually(() => client.Send<EngineStatus>("status"), _ => true);
+            var status = await Eventually(() => client.Send<EngineStatus>("status"), value => value.State == "recording" && value.Level > 0);
+            Assert.Equal(open.Id, status.ShiftId);
             Assert.Equal(["speech.wav"], status.Devices.Select(device => device.Id));
-            var shiftId = (await client.Send<EngineStatus>("start-shift"))!.ShiftId!;
-            await Eventually(() => client.Send<EngineStatus>("status"), value => value.State == "recording" && value.Level > 0);
             await Task.Delay(5000);
             status = (await client.Send<EngineStatus>("finish-shift"))!;
             Assert.False(status.ShiftOpen);
-            Assert.Equal(("finished", "emp-1"), (store.Read<ShiftInfo>("shift-" + shiftId)!.State, store.Read<ShiftInfo>("shift-" + shiftId)!.EmployeeId));
-            Assert.Contains(status.Recordings, record => record.ShiftId == shiftId && record.EndSample > record.StartSample);
-            Assert.NotEmpty(Directory.GetFiles(Path.Combine(store.Root, "raw-shifts", shiftId), "*.raw"));
+            Assert.Equal("finished", store.Read<ShiftInfo>("shift-" + open.Id)!.State);
+            Assert.Contains(status.Recordings, record => record.ShiftId == open.Id && record.EndSample > record.StartSample);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(store.Root, "raw-shifts", open.Id), "*.raw"));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => client.Send<EngineStatus>("erase-everything"));
             await Assert.ThrowsAsync<InvalidOperationException>(() => new EngineClient(new PrivateStore(Path.Combine(Folder, "other"))).Send<EngineStatus>("status"));
         }
         finally { engine.Kill(true); engine.WaitForExit(); }
