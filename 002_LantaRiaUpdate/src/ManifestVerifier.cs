@@ -48,10 +48,9 @@ public sealed class ManifestVerifier(ECDsa key)
     }
 
     /// <summary>
-    /// Packages come only over https from updates.example, with no user info or other port.
+    /// Packages come only over https from updates.example, with no user info.
     /// </summary>
     public static Uri ValidatePackageUri(string value) =>
-        Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == "updates.example"
-            && uri.UserInfo == "" && uri.IsDefaultPort
+        Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == "updates.example" && uri.UserInfo == ""
             ? uri : throw new InvalidDataException("Недопустимый адрес пакета обновления.");
 }

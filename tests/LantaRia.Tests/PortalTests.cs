@@ -110,6 +110,7 @@ public class PortalTests : EngineFolder, IAsyncLifetime
             await Task.Delay(6000);
             await client.Send<EngineStatus>("finish-shift");
             var status = await Eventually(() => client.Send<EngineStatus>("status"), value => value.QueueLength == 0 && store.Read<ShiftInfo>("shift-" + shiftId)!.ServerFinished, 90);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(store.Root, "raw-shifts", shiftId), "*.raw"));
             var conversation = status.Recordings.Single(record => record.ShiftId == shiftId).ConversationId!;
             Assert.Contains("Отчёт по разговору " + conversation, Encoding.UTF8.GetString(await api.Export(conversation, "txt", default)));
         }
