@@ -7,7 +7,7 @@ namespace LantaRia.Microphone;
 /// <summary>Runs a program from tools/ beside the application and returns what it wrote.</summary>
 internal static class BundledTool
 {
-    public static string Path(string name) => System.IO.Path.Combine(AppContext.BaseDirectory, "tools", name);
+    public static string Folder => System.IO.Path.Combine(AppContext.BaseDirectory, "tools");
 
     public static async Task<byte[]> Run(string file, IEnumerable<string> arguments, Func<Stream, Task>? input, CancellationToken ct)
     {
@@ -33,7 +33,7 @@ internal static class BundledTool
 /// </summary>
 public sealed class CurlTransport(string? tools = null) : HttpMessageHandler
 {
-    private readonly string tools = tools ?? System.IO.Path.GetDirectoryName(BundledTool.Path("curl.exe"))!;
+    private readonly string tools = tools ?? BundledTool.Folder;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
@@ -57,8 +57,9 @@ public sealed class CurlTransport(string? tools = null) : HttpMessageHandler
             foreach (var line in lines.Skip(1))
             {
                 var colon = line.IndexOf(':');
-                if (colon <= 0 || line[..colon].Equals("Content-Length", StringComparison.OrdinalIgnoreCase)) continue;
-                if (!response.Headers.TryAddWithoutValidation(line[..colon], line[(colon + 1)..].Trim())) response.Content.Headers.TryAddWithoutValidation(line[..colon], line[(colon + 1)..].Trim());
+                if (colon <= 0) continue;
+                var (name, value) = (line[..colon], line[(colon + 1)..].Trim());
+                if (!name.Equals("Content-Length", StringComparison.OrdinalIgnoreCase) && !response.Headers.TryAddWithoutValidation(name, value)) response.Content.Headers.TryAddWithoutValidation(name, value);
             }
             return response;
         }
@@ -70,7 +71,7 @@ public static class AudioCodec
     /// <summary>Encodes a WAV as Ogg Opus through tools/ffmpeg.exe.</summary>
     public static async Task<byte[]> EncodeOpus(byte[] wav, CancellationToken ct)
     {
-        var opus = await BundledTool.Run(BundledTool.Path("ffmpeg.exe"), ["-hide_banner", "-loglevel", "error", "-f", "wav", "-i", "pipe:0", "-vn", "-c:a", "libopus", "-b:a", "32k", "-f", "ogg", "pipe:1"], stdin => stdin.WriteAsync(wav, ct).AsTask(), ct);
+        var opus = await BundledTool.Run(System.IO.Path.Combine(BundledTool.Folder, "ffmpeg.exe"), ["-hide_banner", "-loglevel", "error", "-f", "wav", "-i", "pipe:0", "-vn", "-c:a", "libopus", "-b:a", "32k", "-f", "ogg", "pipe:1"], stdin => stdin.WriteAsync(wav, ct).AsTask(), ct);
         return opus.Length > 0 ? opus : throw new InvalidDataException("Не удалось сжать запись");
     }
 }
