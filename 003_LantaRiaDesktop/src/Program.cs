@@ -14,7 +14,13 @@ internal static class EngineProgram
             File.WriteAllText(args[1], "{\"healthy\":true,\"spoolFormat\":1}");
             return 0;
         }
-        if (args.Length > 0 && args[0] == "--hardware-soak") return await HardwareSoak.Run(args);
+        if (args.Length > 0 && args[0] == "--hardware-soak")
+        {
+            // HardwareSoak.Run checks its options before its own try, with messages meant for the user.
+            try { return await HardwareSoak.Run(args); }
+            catch (ArgumentException error) { Console.Error.WriteLine(error.Message); return 1; }
+            catch (Exception error) when (error is FormatException or OverflowException) { Console.Error.WriteLine("Недопустимая команда запуска."); return 1; }
+        }
         if (args.Length > 0) { Console.Error.WriteLine("Недопустимая команда запуска."); return 1; }
         return EngineService.Run();
     }

@@ -64,6 +64,18 @@ public class EngineTests : EngineFolder
         Assert.InRange(result.GetProperty("pcmBytes").GetInt64(), 4 * 32000, (result.GetProperty("elapsedSeconds").GetDouble() - 2) * 32000);
     }
 
+    [Theory]
+    [InlineData("--seconds 12", "Не указан параметр --endpoint")]
+    [InlineData("--endpoint speech.wav --seconds ten", "Недопустимая команда запуска.")]
+    public async Task HardwareSoakRefusesAWrongOptionWithItsMessage(string options, string message)
+    {
+        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LANTARIA.Engine"), $"--hardware-soak {options} --report r.json --stop-file s") { RedirectStandardError = true };
+        using var soak = Process.Start(info)!;
+        Assert.Equal(message, (await soak.StandardError.ReadToEndAsync()).Trim());
+        await soak.WaitForExitAsync();
+        Assert.Equal(1, soak.ExitCode);
+    }
+
     [Fact]
     public async Task ServiceResumesAnOpenShiftAndRefusesAnotherSecretOrCommand()
     {
