@@ -16,10 +16,11 @@ internal static class EngineProgram
         }
         if (args.Length > 0 && args[0] == "--hardware-soak")
         {
-            // HardwareSoak.Run checks its options before its own try, with messages meant for the user.
+            // HardwareSoak.Run checks its options before its own try, with messages meant for the user;
+            // a --seconds that is not a number falls through to the refusal of a bad command below.
             try { return await HardwareSoak.Run(args); }
             catch (ArgumentException error) { Console.Error.WriteLine(error.Message); return 1; }
-            catch (Exception error) when (error is FormatException or OverflowException) { Console.Error.WriteLine("Недопустимая команда запуска."); return 1; }
+            catch (Exception error) when (error is FormatException or OverflowException) { }
         }
         if (args.Length > 0) { Console.Error.WriteLine("Недопустимая команда запуска."); return 1; }
         return EngineService.Run();

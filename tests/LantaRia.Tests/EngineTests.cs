@@ -17,7 +17,7 @@ public abstract class EngineFolder : TempFolder
 
     protected Process Engine(params string[] args)
     {
-        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LANTARIA.Engine")) { RedirectStandardOutput = true };
+        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LANTARIA.Engine")) { RedirectStandardOutput = true, RedirectStandardError = true };
         info.Environment["LANTARIA_WAV_DEVICES"] = Devices;
         foreach (var arg in args) info.ArgumentList.Add(arg);
         return Process.Start(info)!;
@@ -69,8 +69,7 @@ public class EngineTests : EngineFolder
     [InlineData("--endpoint speech.wav --seconds ten", "Недопустимая команда запуска.")]
     public async Task HardwareSoakRefusesAWrongOptionWithItsMessage(string options, string message)
     {
-        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "LANTARIA.Engine"), $"--hardware-soak {options} --report r.json --stop-file s") { RedirectStandardError = true };
-        using var soak = Process.Start(info)!;
+        using var soak = Engine(["--hardware-soak", .. options.Split(' '), "--report", Path.Combine(Folder, "r.json"), "--stop-file", Path.Combine(Folder, "s")]);
         Assert.Equal(message, (await soak.StandardError.ReadToEndAsync()).Trim());
         await soak.WaitForExitAsync();
         Assert.Equal(1, soak.ExitCode);
