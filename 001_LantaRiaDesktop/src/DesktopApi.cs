@@ -35,10 +35,10 @@ public sealed class ConversationSegmenter
         sample=Math.Max(committedEnd, initialSample ?? (long)Math.Max(0,(DateTimeOffset.UtcNow-shift.StartedAt).TotalSeconds*EncryptedSpool.SampleRate));
     }
     /// <summary>
-    /// A gap in capture closes the open conversation first, so skipped time is never stored as
-    /// audio. A negative count is treated as zero.
+    /// A gap in capture closes the open conversation first and drops the pre-roll from before it,
+    /// so skipped time is never stored as audio. A negative count is treated as zero.
     /// </summary>
-    public void SkipSamples(long count) { Finish(); sample+=Math.Max(0,count); }
+    public void SkipSamples(long count) { Finish(); foreach (var old in preRoll) CryptographicOperations.ZeroMemory(old.Samples); preRoll.Clear(); sample+=Math.Max(0,count); }
 
     public void Feed(byte[] pcm, bool speech)
     {

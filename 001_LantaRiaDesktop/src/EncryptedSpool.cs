@@ -51,7 +51,9 @@ public sealed class EncryptedSpool : IDisposable
         lock(gate)
         {
             var json=JsonSerializer.SerializeToUtf8Bytes(info,DesktopJson.Options);
-            try { PrivateStore.Atomic(Path.Combine(DirectoryFor(info.Id),"recording.bin"),Seal(json,info.Id+":metadata")); }
+            // The folder name, the id in "N" form, is the context, since Records reads it from there.
+            var directory=DirectoryFor(info.Id);
+            try { PrivateStore.Atomic(Path.Combine(directory,"recording.bin"),Seal(json,Path.GetFileName(directory)+":metadata")); }
             finally { CryptographicOperations.ZeroMemory(json); }
         }
     }
@@ -68,8 +70,8 @@ public sealed class EncryptedSpool : IDisposable
                 {
                     bytes=Open(File.ReadAllBytes(file),id+":metadata");
                     var value=JsonSerializer.Deserialize<RecordingInfo>(bytes,DesktopJson.Options);
-                    // Metadata whose Id does not match its folder name is skipped.
-                    if (value!=null && value.Id==id) result.Add(value);
+                    // Metadata whose Id does not name its folder is skipped.
+                    if (value!=null && Guid.TryParse(value.Id,out var guid) && guid.ToString("N")==id) result.Add(value);
                 }
                 catch (CryptographicException) { result.Add(new RecordingInfo(id,"",0,0,0,DateTimeOffset.MinValue,DateTimeOffset.MinValue,"damaged",null,null,"Повреждённая запись сохранена для проверки")); }
                 catch (InvalidDataException) { result.Add(new RecordingInfo(id,"",0,0,0,DateTimeOffset.MinValue,DateTimeOffset.MinValue,"damaged",null,null,"Файл недоступен для чтения")); }

@@ -12,6 +12,17 @@ public class CoreTests : TempFolder
     public void SoftwareChecksPassOnAFreshFolder() => Assert.True(SoftwareChecks.Run(Path.Combine(Folder, "checks")) > 0);
 
     [Fact]
+    public void SpoolReadsARecordingSavedWithAHyphenatedUppercaseId()
+    {
+        using var spool = new EncryptedSpool(Path.Combine(Folder, "spool"), RandomNumberGenerator.GetBytes(32));
+        var id = Guid.NewGuid().ToString().ToUpperInvariant();
+        spool.SaveInfo(new RecordingInfo(id, "shift", 0, 0, 50, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, "pending", null, null, null));
+        spool.Append(id, 0, new byte[100]);
+        var record = spool.Records().Single();
+        Assert.Equal(("pending", 50L), (record.State, spool.Samples(record.Id)));
+    }
+
+    [Fact]
     public void VerifyRuntimeAcceptsOnlyACompleteUntamperedManifest()
     {
         var manifest = new Dictionary<string, string>();
