@@ -212,8 +212,14 @@ public sealed class UpdateService : IDisposable
                 File.Move(partial, packagePath, overwrite: false);
             }
             // An existing completed package is verified on every call too, since it may have been
-            // changed after it was first checked.
-            await PackageVerifier.VerifyAsync(packagePath, manifest, cancellationToken);
+            // changed after it was first checked; one that fails is deleted so the next call
+            // downloads it again.
+            try { await PackageVerifier.VerifyAsync(packagePath, manifest, cancellationToken); }
+            catch (CryptographicException)
+            {
+                File.Delete(packagePath);
+                throw;
+            }
             string localEnvelope = packagePath + ".manifest.json";
             AtomicFiles.Write(localEnvelope, verified.EnvelopeBytes);
             return new DownloadedRelease(verified, packagePath, localEnvelope);
@@ -228,7 +234,8 @@ public sealed class UpdateService : IDisposable
             $"{Guid.NewGuid():N}.json");
         // Each process is recorded with its start time as well as its id, so the installer can
         // tell a reused id from the process it must wait for.
-        ProcessIdentity[] processes = (waitForProcesses ?? [Process.GetCurrentProcess()])
+        using Process current = Process.GetCurrentProcess();
+        ProcessIdentity[] processes = (waitForProcesses ?? [current])
             .Select(p => new ProcessIdentity(p.Id, p.StartTime.ToUniversalTime().Ticks)).ToArray();
         AtomicFiles.Write(requestPath, UpdateJson.Write(new InstallRequest(
             1, downloaded.PackagePath, downloaded.EnvelopePath, processes,

@@ -87,6 +87,9 @@ public class UpdateTests : TempFolder
         var downloaded = await service.DownloadAsync(release, new Recorder(progress));
         Assert.True(progress[0] > 200_000);
         Assert.Equal(package, File.ReadAllBytes(downloaded.PackagePath));
+        File.WriteAllBytes(downloaded.PackagePath, new byte[package.Length]);
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => service.DownloadAsync(release));
+        Assert.Equal(package, File.ReadAllBytes((await service.DownloadAsync(release)).PackagePath));
     }
 
     sealed class Recorder(List<long> seen) : IProgress<DownloadProgress> { public void Report(DownloadProgress value) => seen.Add(value.Bytes); }
