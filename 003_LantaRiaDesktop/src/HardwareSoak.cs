@@ -98,7 +98,7 @@ internal static class HardwareSoak
                 // Ctrl+C throws OperationCanceledException here, which leads to the stopped branch
                 // with exit code 2.
                 await Task.Delay(1000, stop.Token);
-                peakMemory = Math.Max(peakMemory, Process.GetCurrentProcess().WorkingSet64);
+                using (var self = Process.GetCurrentProcess()) peakMemory = Math.Max(peakMemory, self.WorkingSet64);
                 if (spool.FreeDiskBytes < 512L * 1024 * 1024)
                     throw new IOException("Недостаточно места. Сохранённые фрагменты остаются на диске.");
                 if (capture is not { Active: true })
@@ -176,6 +176,15 @@ internal static class HardwareSoak
         catch (Exception error)
         {
             failure = error.Message;
+            // As on a stop, capture ends and the open conversation is finished, so the fragments
+            // saved so far stay on disk as the message says.
+            if (capture is not null)
+            {
+                dropped += capture.DroppedBlocks;
+                await capture.DisposeAsync();
+                capture = null;
+            }
+            lock (guard) { raw.Flush(); dialogs.Finish(); }
             writeStatus("failed");
             Console.WriteLine("Ошибка проверки: " + error.Message);
             return 1;
@@ -256,6 +265,8 @@ internal sealed class NativeCapture : IAsyncDisposable
             catch (Exception error) when (error is not OutOfMemoryException)
             {
                 Active = false;
+                // The block that failed is lost; DisposeAsync counts the ones left queued.
+                Interlocked.Increment(ref droppedBlocks);
                 Fault?.Invoke("Запись приостановлена. Сохранённые разговоры остаются в очереди.");
             }
             finally { accumulated.Dispose(); }
@@ -295,6 +306,8 @@ internal sealed class NativeCapture : IAsyncDisposable
             capture.Dispose();
             channel.Writer.TryComplete();
             await worker;
+            // Blocks still queued after the worker stopped on an error were never stored.
+            while (channel.Reader.TryRead(out var lost)) { Interlocked.Increment(ref droppedBlocks); CryptographicOperations.ZeroMemory(lost); }
             Active = false;
         }
     }

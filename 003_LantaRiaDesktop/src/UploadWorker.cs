@@ -57,6 +57,7 @@ sealed class UploadWorker(PrivateStore store, EncryptedSpool spool)
             foreach (var record in spool.Records().Where(x => x.State is "pending" or "uploading" or "waiting_minutes" or "waiting_processing" or "error"))
             {
                 byte[]? opus = null;
+                var updated = record;
                 try
                 {
                     var shift = store.Read<ShiftInfo>("shift-" + record.ShiftId);
@@ -99,7 +100,7 @@ sealed class UploadWorker(PrivateStore store, EncryptedSpool spool)
                     var serverId = created["id"]!.GetValue<string>();
                     // Persists the server id before chunks are sent, so a retry after a failure
                     // can resume instead of starting over.
-                    var updated = record with { ServerId = serverId, State = "uploading", Error = null };
+                    updated = record with { ServerId = serverId, State = "uploading", Error = null };
                     spool.SaveInfo(updated);
                     var progress = await api.Get("/api/desktop/recordings/" + serverId, ct);
                     // Chunks the server already reports as received are skipped, which makes the
@@ -125,8 +126,9 @@ sealed class UploadWorker(PrivateStore store, EncryptedSpool spool)
                 catch (Exception error) when (error is not OutOfMemoryException)
                 {
                     // Server-side errors carry their own message, and any other failure gets a
-                    // generic retry notice. OutOfMemoryException is not caught.
-                    spool.SaveInfo(record with { State = "error", Error = error is DesktopApiException ? error.Message : "Не удалось отправить запись. Она сохранена; повторим автоматически." });
+                    // generic retry notice; a server id already saved is kept for the resume.
+                    // OutOfMemoryException is not caught.
+                    spool.SaveInfo(updated with { State = "error", Error = error is DesktopApiException ? error.Message : "Не удалось отправить запись. Она сохранена; повторим автоматически." });
                     Message = error is DesktopApiException ? error.Message : "Нет связи с сайтом. Записи сохранены на компьютере.";
                 }
                 finally { if (opus is not null) CryptographicOperations.ZeroMemory(opus); }

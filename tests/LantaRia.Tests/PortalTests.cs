@@ -61,6 +61,18 @@ public class PortalTests : EngineFolder, IAsyncLifetime
         for (var second = 0; second < 360; second++) segmenter.Feed(Enumerable.Range(0, 16000).SelectMany(_ => BitConverter.GetBytes((short)random.Next(-16000, 16000))).ToArray(), true);
         segmenter.Finish();
         var worker = new UploadWorker(store, spool);
+        using (var failing = new CancellationTokenSource())
+        {
+            // The portal fails the first chunk without storing it; the record keeps its server id.
+            Action<int> fail = index => { portal.Recordings.Values.Single().Chunks.Remove(index); throw new IOException(); };
+            portal.ChunkStored += fail;
+            var run = worker.Run(failing.Token);
+            var failed = await Eventually(() => Task.FromResult<RecordingInfo?>(spool.Records().Single()), record => record.State == "error");
+            portal.ChunkStored -= fail;
+            failing.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+            Assert.NotNull(failed.ServerId);
+        }
         using (var cut = new CancellationTokenSource())
         {
             Action<int> cutOff = _ => cut.Cancel();
