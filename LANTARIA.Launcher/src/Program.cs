@@ -162,11 +162,11 @@ internal static class Program
 
     private static int Install(string root, string requestPath)
     {
-        var base_ = AtomicFiles.Child(root, "updates/requests");
+        var requests = AtomicFiles.Child(root, "updates/requests");
         var request = Path.GetFullPath(requestPath);
         // The request must live under updates/requests and be a small .json file; the comparison
         // ignores case as Windows paths do.
-        if (!request.StartsWith(base_ + Path.DirectorySeparatorChar,
+        if (!request.StartsWith(requests + Path.DirectorySeparatorChar,
                 StringComparison.OrdinalIgnoreCase) ||
             Path.GetExtension(request) != ".json" ||
             new FileInfo(request).Length > 8192)

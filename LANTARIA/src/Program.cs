@@ -36,9 +36,9 @@ internal static class DesktopApplication
         }
         if (args.Length >= 2 && args[0] == "--generate-brand") { Brand.Generate(args[1]); return; }
         // Preview and screenshot runs skip the mutex, so they can run next to an open window.
-        bool unique = args.Contains("--preview") || args.Contains("--screenshot"); var create = true;
-        using var mutex = unique ? null : new System.Threading.Mutex(true, @"Local\LantaRia-Desktop-UI", out create);
-        if (!create) { WindowActivation.Send(); return; }
+        bool preview = args.Contains("--preview") || args.Contains("--screenshot"); var createdNew = true;
+        using var mutex = preview ? null : new System.Threading.Mutex(true, @"Local\LantaRia-Desktop-UI", out createdNew);
+        if (!createdNew) { WindowActivation.Send(); return; }
         // Shutdown is explicit so the screenshot path can end the app without running the message
         // loop.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };

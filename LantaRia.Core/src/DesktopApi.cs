@@ -127,8 +127,8 @@ public sealed class DesktopApi : IDisposable
     public DesktopApi(PrivateStore store)
     {
         this.store = store;
-        var raw = store.Read<DesktopSettings>("settings") ?? new DesktopSettings("https://portal.example","light",null,false,"stable",null);
-        var url = new Uri(raw.BaseUrl);
+        var settings = store.Read<DesktopSettings>("settings") ?? new DesktopSettings("https://portal.example","light",null,false,"stable",null);
+        var url = new Uri(settings.BaseUrl);
         // Only https to portal.example at the root, with no user info, is accepted, so stored
         // settings cannot send tokens somewhere else.
         if (url.Scheme!="https" || url.Host!="portal.example" || url.AbsolutePath!="/" || url.UserInfo!="") throw new InvalidDataException("Нужен защищённый адрес LANTARIA");

@@ -64,11 +64,11 @@ public static class SoftwareChecks
   var expected=JsonSerializer.Deserialize<Dictionary<string,string>>(File.ReadAllBytes(manifest),DesktopJson.Options)??throw new InvalidDataException();
   string[] required=["tools/ffmpeg.exe","tools/curl.exe","tools/curl-ca-bundle.crt","models/silero_vad.onnx","LantaRia.Core.dll","LANTARIA.Engine.dll"];
   foreach(string item in required)if(!expected.ContainsKey(item))throw new InvalidDataException("Неполный комплект зависимостей");
-  string primary=Path.GetFullPath(assets).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
+  string prefix=Path.GetFullPath(assets).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar)+Path.DirectorySeparatorChar;
   foreach(var item in expected)
   {
    string file=Path.GetFullPath(Path.Combine(assets,item.Key));
-   if(!file.StartsWith(primary,StringComparison.OrdinalIgnoreCase)||!File.Exists(file))throw new InvalidDataException("Зависимость отсутствует");
+   if(!file.StartsWith(prefix,StringComparison.OrdinalIgnoreCase)||!File.Exists(file))throw new InvalidDataException("Зависимость отсутствует");
    using var reader=File.OpenRead(file);
    string actual=Convert.ToHexString(SHA256.HashData(reader));
    if(!actual.Equals(item.Value,StringComparison.OrdinalIgnoreCase))throw new CryptographicException("Зависимость не прошла проверку");
