@@ -112,7 +112,7 @@ internal static class HardwareSoak
                     // rather than compressed. At 16000 samples per second, 90 s elapsed gives a
                     // target of 1,440,000 samples. Max(0, …) keeps the skip from going negative
                     // when the timeline is already ahead.
-                    lock (guard) { raw.Flush(); dialogs.SkipSamples(Math.Max(0, (long)(clock.Elapsed.TotalSeconds * 16000) - dialogs.SamplePosition)); }
+                    lock (guard) { raw.Flush(); dialogs.SkipSamples(Math.Max(0, (long)(clock.Elapsed.TotalSeconds * EncryptedSpool.SampleRate) - dialogs.SamplePosition)); }
                     gaps++;
                     while (!NativeCapture.Devices().Any(d => d.Id.Equals(endpoint, StringComparison.OrdinalIgnoreCase))
                            && !stop.IsCancellationRequested && clock.Elapsed.TotalSeconds < seconds)
@@ -124,7 +124,7 @@ internal static class HardwareSoak
                     {
                         // Time passed while waiting for the device, so the timeline is aligned
                         // again just before capture resumes.
-                        lock (guard) { dialogs.SkipSamples(Math.Max(0, (long)(clock.Elapsed.TotalSeconds * 16000) - dialogs.SamplePosition)); }
+                        lock (guard) { dialogs.SkipSamples(Math.Max(0, (long)(clock.Elapsed.TotalSeconds * EncryptedSpool.SampleRate) - dialogs.SamplePosition)); }
                         capture = new NativeCapture(endpoint, storePcm);
                         reconnects++;
                     }
@@ -225,7 +225,7 @@ internal sealed class NativeCapture : IAsyncDisposable
             var buffered = new BufferedWaveProvider(capture.WaveFormat) { ReadFully = false, BufferDuration = TimeSpan.FromSeconds(5) };
             ISampleProvider samples = buffered.ToSampleProvider();
             if (samples.WaveFormat.Channels != 1) samples = new AverageChannels(samples);
-            samples = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(samples, 16000);
+            samples = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(samples, EncryptedSpool.SampleRate);
             var floats = new float[512];
             var accumulated = new System.IO.MemoryStream();
             try

@@ -37,7 +37,7 @@ sealed class UploadWorker(PrivateStore store, EncryptedSpool spool)
         writer.Write((short)1);
         writer.Write((short)1);
         // Mono 16-bit at 16000 Hz, so the byte rate is 16000 * 2 = 32000 and the block align is 2.
-        writer.Write(16000);
+        writer.Write(EncryptedSpool.SampleRate);
         writer.Write(32000);
         writer.Write((short)2);
         writer.Write((short)16);
@@ -89,7 +89,7 @@ sealed class UploadWorker(PrivateStore store, EncryptedSpool spool)
                         sequence = record.Sequence,
                         startSample = record.StartSample,
                         endSample = record.EndSample,
-                        sampleRate = 16000,
+                        sampleRate = EncryptedSpool.SampleRate,
                         startedAt = record.StartedAt,
                         endedAt = record.EndedAt,
                         contentType = "audio/ogg",

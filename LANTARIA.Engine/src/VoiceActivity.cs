@@ -36,7 +36,7 @@ sealed class VoiceActivity : IDisposable
         [
             NamedOnnxValue.CreateFromTensor("input", new DenseTensor<float>(input, [1, 576])),
             NamedOnnxValue.CreateFromTensor("state", new DenseTensor<float>(state, [2, 1, 128])),
-            NamedOnnxValue.CreateFromTensor("sr", new DenseTensor<long>(new long[] { 16_000L }, [])),
+            NamedOnnxValue.CreateFromTensor("sr", new DenseTensor<long>(new long[] { EncryptedSpool.SampleRate }, [])),
         ]);
         // The recurrent state and the context carry over between calls, so frames must be passed
         // in order from one stream.

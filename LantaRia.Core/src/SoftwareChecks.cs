@@ -36,7 +36,7 @@ public static class SoftwareChecks
   var raw=Guid.NewGuid().ToString("N");
   using(var journal=new ShiftAudioJournal(Path.Combine(root,"raw"),key,raw))
   {
-   for(int i=0;i<10;i++)journal.Append(speech,i*16000L);
+   for(int i=0;i<10;i++)journal.Append(speech,i*EncryptedSpool.SampleRate);
    var all=journal.Read().ToArray();
    Require(all.Sum(x=>x.Pcm.Length)==320000,"Тишина всей смены должна сохраняться");
    Require(all.Length==5,"Контрольные точки должны быть каждые две секунды");
@@ -47,7 +47,7 @@ public static class SoftwareChecks
   var crashed=Guid.NewGuid().ToString("N");
   var partial=new ShiftAudioJournal(Path.Combine(root,"raw"),key,crashed);
   partial.Append(new byte[80000],0);
-  using(var recovered=new ShiftAudioJournal(Path.Combine(root,"raw"),key,crashed))Require(recovered.Read().Sum(x=>x.Pcm.Length)==64000,"После сбоя должны восстановиться целые контрольные точки");
+  using(var recovered=new ShiftAudioJournal(Path.Combine(root,"raw"),key,crashed))Require(recovered.Read().Sum(x=>x.Pcm.Length)==EncryptedSpool.ChunkBytes,"После сбоя должны восстановиться целые контрольные точки");
   partial.Dispose();
   string file=Directory.GetFiles(Path.Combine(root,"spool",second.Id),"*.segment").First();
   var bytes=File.ReadAllBytes(file);bytes[^1]^=1;File.WriteAllBytes(file,bytes);
@@ -75,7 +75,7 @@ public static class SoftwareChecks
   }
  }
 }
-public static class WaveAudio{public static byte[] FromPcm(byte[] pcm){using var mem=new MemoryStream();using(var w=new BinaryWriter(mem,Encoding.ASCII,true)){w.Write(Encoding.ASCII.GetBytes("RIFF"));w.Write(pcm.Length+36);w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));w.Write(16);w.Write((short)1);w.Write((short)1);w.Write(16000);w.Write(32000);w.Write((short)2);w.Write((short)16);w.Write(Encoding.ASCII.GetBytes("data"));w.Write(pcm.Length);w.Write(pcm);}return mem.ToArray();} }
+public static class WaveAudio{public static byte[] FromPcm(byte[] pcm){using var mem=new MemoryStream();using(var w=new BinaryWriter(mem,Encoding.ASCII,true)){w.Write(Encoding.ASCII.GetBytes("RIFF"));w.Write(pcm.Length+36);w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));w.Write(16);w.Write((short)1);w.Write((short)1);w.Write(EncryptedSpool.SampleRate);w.Write(32000);w.Write((short)2);w.Write((short)16);w.Write(Encoding.ASCII.GetBytes("data"));w.Write(pcm.Length);w.Write(pcm);}return mem.ToArray();} }
 public static class WindowActivation
 {
  public static void Send(){try{using var pipe=new NamedPipeClientStream(".",PrivateStore.PipeName+"-window",PipeDirection.Out);pipe.Connect(1500);using var writer=new StreamWriter(pipe){AutoFlush=true};writer.WriteLine("activate");}catch(IOException){}catch(TimeoutException){}}
