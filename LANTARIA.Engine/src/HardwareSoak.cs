@@ -227,7 +227,7 @@ internal sealed class NativeCapture : IAsyncDisposable
             if (samples.WaveFormat.Channels != 1) samples = new AverageChannels(samples);
             samples = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(samples, EncryptedSpool.SampleRate);
             var floats = new float[512];
-            var accumulated = new System.IO.MemoryStream();
+            var accumulated = new MemoryStream();
             try
             {
                 await foreach (var block in channel.Reader.ReadAllAsync())

@@ -7,13 +7,13 @@ namespace LantaRia.Microphone;
 /// <summary>Runs a program from tools/ beside the application and returns what it wrote.</summary>
 internal static class BundledTool
 {
-    public static string Folder => System.IO.Path.Combine(AppContext.BaseDirectory, "tools");
+    public static string Folder => Path.Combine(AppContext.BaseDirectory, "tools");
 
     public static async Task<byte[]> Run(string file, IEnumerable<string> arguments, Func<Stream, Task>? input, CancellationToken ct)
     {
         var info = new ProcessStartInfo(file) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in arguments) info.ArgumentList.Add(argument);
-        using var process = Process.Start(info) ?? throw new IOException("Не удалось запустить " + System.IO.Path.GetFileName(file));
+        using var process = Process.Start(info) ?? throw new IOException("Не удалось запустить " + Path.GetFileName(file));
         // Cancelling ends the program, so a timed-out request does not linger in the background.
         using var registration = ct.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
         using var output = new MemoryStream();
@@ -22,7 +22,7 @@ internal static class BundledTool
         try { if (input != null) await input(process.StandardInput.BaseStream); }
         finally { process.StandardInput.Close(); }
         await copy; await process.WaitForExitAsync(ct);
-        if (process.ExitCode != 0) throw new IOException(System.IO.Path.GetFileName(file) + " завершился с кодом " + process.ExitCode, new IOException(await error));
+        if (process.ExitCode != 0) throw new IOException(Path.GetFileName(file) + " завершился с кодом " + process.ExitCode, new IOException(await error));
         return output.ToArray();
     }
 }
@@ -37,12 +37,12 @@ public sealed class CurlTransport(string? tools = null) : HttpMessageHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
-        List<string> arguments = ["--silent", "--show-error", "--include", "--cacert", System.IO.Path.Combine(tools, "curl-ca-bundle.crt"), "--request", request.Method.Method, "--url", request.RequestUri!.AbsoluteUri, "--header", "Expect:"];
+        List<string> arguments = ["--silent", "--show-error", "--include", "--cacert", Path.Combine(tools, "curl-ca-bundle.crt"), "--request", request.Method.Method, "--url", request.RequestUri!.AbsoluteUri, "--header", "Expect:"];
         var headers = request.Content is null ? request.Headers : request.Headers.Concat(request.Content.Headers);
         foreach (var header in headers.Where(x => x.Key != "Content-Length")) arguments.AddRange(["--header", header.Key + ": " + string.Join(", ", header.Value)]);
         if (request.Content != null) arguments.AddRange(["--data-binary", "@-"]);
         byte[] output;
-        try { output = await BundledTool.Run(System.IO.Path.Combine(tools, "curl.exe"), arguments, request.Content is null ? null : stdin => request.Content.CopyToAsync(stdin, ct), ct); }
+        try { output = await BundledTool.Run(Path.Combine(tools, "curl.exe"), arguments, request.Content is null ? null : stdin => request.Content.CopyToAsync(stdin, ct), ct); }
         catch (IOException error) { ct.ThrowIfCancellationRequested(); throw new HttpRequestException("Нет связи с сайтом LANTARIA", error); }
         // --include puts each header block before the body; informational answers come first.
         for (var position = 0; ;)
@@ -71,7 +71,7 @@ public static class AudioCodec
     /// <summary>Encodes a WAV as Ogg Opus through tools/ffmpeg.exe.</summary>
     public static async Task<byte[]> EncodeOpus(byte[] wav, CancellationToken ct)
     {
-        var opus = await BundledTool.Run(System.IO.Path.Combine(BundledTool.Folder, "ffmpeg.exe"), ["-hide_banner", "-loglevel", "error", "-f", "wav", "-i", "pipe:0", "-vn", "-c:a", "libopus", "-b:a", "32k", "-f", "ogg", "pipe:1"], stdin => stdin.WriteAsync(wav, ct).AsTask(), ct);
+        var opus = await BundledTool.Run(Path.Combine(BundledTool.Folder, "ffmpeg.exe"), ["-hide_banner", "-loglevel", "error", "-f", "wav", "-i", "pipe:0", "-vn", "-c:a", "libopus", "-b:a", "32k", "-f", "ogg", "pipe:1"], stdin => stdin.WriteAsync(wav, ct).AsTask(), ct);
         return opus.Length > 0 ? opus : throw new InvalidDataException("Не удалось сжать запись");
     }
 }
