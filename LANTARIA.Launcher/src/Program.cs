@@ -27,7 +27,7 @@ internal static class Program
         }
         catch
         {
-            if (!quiet) MessageBox.Show("Не удалось запустить или обновить LANTARIA. " + "Сохранённые записи не удалены. Попробуйте ещё раз или обратитесь в поддержку.", "LANTARIA", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            if (!quiet) MessageBox.Show("Не удалось запустить или обновить LANTARIA. Сохранённые записи не удалены. Попробуйте ещё раз или обратитесь в поддержку.", "LANTARIA", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return 1;
         }
     }
